@@ -57,7 +57,6 @@ public sealed class ClientFolder
 public sealed class Proc(Process p)
 {
     readonly Task<string> output = p.StandardOutput.ReadToEndAsync();
-    public bool HasExited => p.HasExited;
 
     public (int Exit, string Out) Wait()
     {
