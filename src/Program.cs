@@ -222,7 +222,7 @@ namespace MimeVo
                     "AskEveryTime=" + d["AskEveryTime"],
                     "Launch=" + d["Launch"],
                     "LaunchArgs=" + d["LaunchArgs"]
-                }, Encoding.ASCII);
+                }, new UTF8Encoding(false));
             }
             catch (Exception ex) { Log("could not save settings: " + ex.Message); }
         }

@@ -23,9 +23,9 @@ public class SettingsTests
     public void SettingsAreReadAndSavedWithTheirFourKeys()
     {
         var c = new ClientFolder();
-        c.Write("MimeVo.ini", "; mine\r\n# also\r\nMode=win1024\r\n=x\r\nLaunch Args=odd\r\nExtra=1\r\nAskEveryTime = 0\r\nLaunch=run.ps1\r\nLaunchArgs=-w\r\nMode=win1080\r\n");
+        c.Write("MimeVo.ini", "; mine\r\n# also\r\nMode=win1024\r\n=x\r\nLaunch Args=odd\r\nExtra=1\r\nAskEveryTime = 0\r\nLaunch=run.ps1\r\nLaunchArgs=-w Ünter\r\nMode=win1080\r\n");
         Assert.Equal(0, c.Run("--nolaunch").Exit);
         Assert.Equal("; DallaLio launcher settings (written by MimeVo.exe)\n; Mode = full1080 | win1080 | win1024     AskEveryTime=0 -> start with Mode without showing the picker\n" +
-                     "Mode=win1080\nAskEveryTime=0\nLaunch=DallaLioUpdater.exe\nLaunchArgs=-w\n", c.Read("MimeVo.ini"));
+                     "Mode=win1080\nAskEveryTime=0\nLaunch=DallaLioUpdater.exe\nLaunchArgs=-w Ünter\n", c.Read("MimeVo.ini"));
     }
 }
