@@ -1,6 +1,3 @@
-using System.Drawing.Text;
-using System.Windows.Forms;
-
 namespace MimeVo {
     internal class Mode {
         public string Key, Label;
